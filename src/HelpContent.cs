@@ -75,6 +75,7 @@ namespace ZalsaLia {
     public sealed class HelpDialog : Form {
         internal readonly System.Windows.Forms.TreeView Contents;
         internal readonly RichTextBox Body;
+        Font headingFont, lead;
         public HelpDialog(string topic) : this(topic, "it") { }
         public HelpDialog(string topic, string language) {
             Text = "LorriLia FX778 - " + (language == "en" ? "Help" : "Guida"); Font = SystemFonts.MessageBoxFont;
@@ -153,9 +154,9 @@ namespace ZalsaLia {
             Body.Text = topic.Title + "\r\n\r\n" + topic.Body; Body.SelectAll(); Body.SelectionFont = Body.Font;
             Body.SelectionHangingIndent = 0; Body.SelectionAlignment = HorizontalAlignment.Left;
             Body.SelectionIndent = 14; Body.SelectionRightIndent = 14;
-            // Both fonts are disposed after styling; RichTextBox keeps its own formatting once it
-            // has been applied.
-            using (Font headingFont = new Font(Body.Font.FontFamily, Body.Font.Size + 4f, FontStyle.Bold)) using (Font lead = new Font(Body.Font, FontStyle.Bold)) {
+            // Both fonts are made once and kept for the dialog's lifetime, since a RichTextBox may
+            // go on using them after styling; Dispose releases them.
+            if (headingFont == null) { headingFont = new Font(Body.Font.FontFamily, Body.Font.Size + 4f, FontStyle.Bold); lead = new Font(Body.Font, FontStyle.Bold); } {
                 Body.Select(0, topic.Title.Length); Body.SelectionFont = headingFont;
                 int at = 0;
                 foreach (string raw in Body.Text.Split('\n')) {
@@ -180,6 +181,7 @@ namespace ZalsaLia {
             Body.Select(0, 0);
             Body.ScrollToCaret();
         }
+        protected override void Dispose(bool disposing) { base.Dispose(disposing); if (disposing && headingFont != null) { headingFont.Dispose(); lead.Dispose(); } }
         public void Render(string path) {
             // .NET does not reliably paint some RichTextBox text into bitmaps on every Windows version.
             // The help body is plain text, so the resulting PNG renders its text via GDI only.

@@ -348,6 +348,6 @@ public sealed class MainForm : Form {
         using (var dlg=new SwitchDialog(Prefs.Labels,reading,connected,activate,Prefs.Language)) dlg.ShowDialog(this);
     }
     public void Render(string path) { using (var bmp=new Bitmap(Width,Height)) { DrawToBitmap(bmp,new Rectangle(0,0,Width,Height)); bmp.Save(path,System.Drawing.Imaging.ImageFormat.Png); } }
-    protected override void Dispose(bool disposing) { if(disposing){ if (timer!=null) timer.Dispose(); if (Current!=null) Current.Dispose(); if (chromeFont!=null) chromeFont.Dispose(); if (chromeMenuFont!=null) chromeMenuFont.Dispose(); if (chromeStatusFont!=null) chromeStatusFont.Dispose(); } base.Dispose(disposing); }
+    protected override void Dispose(bool disposing) { if(disposing){ if (timer!=null) timer.Dispose(); if (Current!=null) Current.Dispose(); } base.Dispose(disposing); if(disposing){ if (chromeFont!=null) chromeFont.Dispose(); if (chromeMenuFont!=null) chromeMenuFont.Dispose(); if (chromeStatusFont!=null) chromeStatusFont.Dispose(); } }
 }
 }
