@@ -952,6 +952,66 @@ namespace ZalsaLia {
         failUsb.Disconnect();
         failUsb.Close();
       }
+      // Comandi al wattmetro su una LAN locale: CH1/2 e antenne arrivano come lettera ripetuta
+      // quattro volte; con RF presente il comando antenna non parte.
+      var commandServer = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+      commandServer.Start();
+      try {
+        using(MainForm commands = new MainForm(autoRoot, false)) {
+          commands.OfflinePreview = true; commands.Show(); commands.SetView(1, false);
+          commands.Prefs.LanHost = "127.0.0.1";
+          commands.Prefs.LanPort = ((System.Net.IPEndPoint)commandServer.LocalEndpoint).Port;
+          commands.Connect(false);
+          using(System.Net.Sockets.TcpClient meter = commandServer.AcceptTcpClient()) {
+            System.Net.Sockets.NetworkStream wire = meter.GetStream();
+            wire.ReadTimeout = 3000;
+            // Reads exactly count characters, or what arrived before the client closed.
+            Func<int, string> receive = count => {
+              byte[] buffer = new byte[count]; int got = 0;
+              while(got < count) {
+                int n = wire.Read(buffer, got, count - got);
+                if(n == 0) {
+                  break;
+                }
+                got += n;
+              }
+              return System.Text.Encoding.ASCII.GetString(buffer, 0, got);
+            };
+            // Sends one frame and pumps messages until the link holds it as its latest reading.
+            Func<string, Reading> deliver = frame => {
+              Reading before = commands.Current.Latest; byte[] bytes = System.Text.Encoding.ASCII.GetBytes(frame);
+              wire.Write(bytes, 0, bytes.Length);
+              DateTime until = DateTime.UtcNow.AddSeconds(4);
+              while(ReferenceEquals(commands.Current.Latest, before) && DateTime.UtcNow < until) {
+                Application.DoEvents(); System.Threading.Thread.Sleep(5);
+              }
+              return commands.Current.Latest;
+            };
+            receive(10);
+            commands.Preview(deliver(Fixture));
+            FrontButton channel = null;
+            foreach(Control c in commands.Digital.Controls) {
+              if(c.Text == "CH1/2") {
+                channel = (FrontButton)c;
+              }
+            }
+            channel.PerformClick();
+            Assert(receive(4) == "ssss", "CH1/2 frontale invia il cambio canale ripetuto quattro volte", r);
+            commands.Command('j', true);
+            Assert(receive(4) == "jjjj", "Comando antenna arriva al wattmetro ripetuto quattro volte", r);
+            // With PEP at 5 W the antenna command is dropped, so the next characters on the wire
+            // are those of the channel command sent after it.
+            deliver(Fixture.Replace("B 0.00V", "B 5.00V"));
+            commands.Command('q', true);
+            commands.Command('o', false);
+            Assert(receive(4) == "oooo", "RF presente: nessun comando antenna inviato", r);
+            commands.Disconnect();
+          }
+          commands.Close();
+        }
+      } finally {
+        commandServer.Stop();
+      }
       // Interfaccia comando: fixture hardware reale, conferma posizioni e interblocchi.
       switchReading = new Reading(new double[] { 10, 0, 1, 0, 0, 0, 0, 110, 111, 0, 1, 0 });
       switchOpen = true; requestCount = 0; lastRequest = -1;
