@@ -639,6 +639,11 @@ namespace ZalsaLia {
         Assert(startupView.Prefs.View == 0 && startupView.Meter.Visible, "Ctrl+Z richiama vista originale conservata", r);
         startupView.SwitchFront();
         Assert(startupView.Prefs.View == 1 && startupView.Digital.Visible, "Cambio vista torna al digitale dalla vista originale", r);
+        // The bar view has no keys: a horizontal swipe over it, as on the front panels, leaves it.
+        startupView.SetView(0, false);
+        typeof(Control).GetMethod("OnMouseDown", privatePanel).Invoke(startupView.Meter, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 100, 200, 0) });
+        typeof(Control).GetMethod("OnMouseUp", privatePanel).Invoke(startupView.Meter, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 300, 210, 0) });
+        Assert(startupView.Prefs.View == 1 && startupView.Digital.Visible, "Vista originale: trascinamento orizzontale torna al digitale", r);
         startupView.Close();
       }
       using(MainForm animationView = new MainForm(autoRoot, false)) {
