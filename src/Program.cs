@@ -622,6 +622,14 @@ namespace ZalsaLia {
         setupTestForm.Disconnect();
       }
       Assert(startupServerTask.Wait(3000), "Sessioni LAN avvio e SETUP chiuse regolarmente", r);
+      using(MainForm languageForm = new MainForm(pathRoot, false)) using(SettingsDialog dialog = new SettingsDialog(languageForm.Prefs, new string[0], null)) {
+        languageForm.OfflinePreview = true;
+        // The language list is the dialog's own: Italiano first, English second.
+        ((ComboBox)typeof(SettingsDialog).GetField("language", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog)).SelectedIndex = 0;
+        bool accepted = dialog.TryAccept(false);
+        languageForm.ApplySettings(dialog);
+        Assert(accepted && languageForm.Prefs.Language == "it" && languageForm.Current == null && languageForm.TransportChoice.ToolTipText.StartsWith("Clic sinistro"), "SETUP: lingua scelta applicata subito alla finestra", r);
+      }
       startupServer.Stop();
       using(MainForm noAutoconnect = new MainForm(autoRoot, false)) {
         noAutoconnect.Show(); Application.DoEvents();
@@ -1058,6 +1066,10 @@ namespace ZalsaLia {
       Assert(workArea.Contains(visibleRatio) && Math.Abs(visibleRatio.Width - visibleRatio.Height * 1.6) <= 1, "Ridimensionamento proporzionale resta nello schermo", r);
       var minimumRatio = AspectSizing.Constrain(new System.Drawing.Rectangle(100, 100, 100, 50), 2, 1.6, new System.Drawing.Size(745, 535), workArea, new System.Drawing.Size(1000, 625));
       Assert(minimumRatio.Width >= 745 && minimumRatio.Height >= 535, "Ridimensionamento rispetta dimensioni minime compatibili", r);
+      // Dragging the left edge keeps the right one; dragging the top-left corner keeps the bottom-right one.
+      System.Drawing.Rectangle leftDrag = AspectSizing.Constrain(new System.Drawing.Rectangle(100, 100, 1050, 700), 1, 1.6, new System.Drawing.Size(745, 535), workArea, new System.Drawing.Size(1000, 625));
+      System.Drawing.Rectangle cornerDrag = AspectSizing.Constrain(new System.Drawing.Rectangle(300, 300, 1050, 700), 4, 1.6, new System.Drawing.Size(745, 535), workArea, new System.Drawing.Size(1000, 625));
+      Assert(leftDrag.Right == 1150 && leftDrag.Top == 100 && cornerDrag.Right == 1350 && cornerDrag.Bottom == 1000, "Ridimensionamento tiene fermo il bordo opposto a quello trascinato", r);
       using(MainForm masterRatioForm = new MainForm(autoRoot, false)) {
         masterRatioForm.OfflinePreview = true;
         masterRatioForm.Show(); Application.DoEvents();
