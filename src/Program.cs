@@ -626,9 +626,9 @@ namespace ZalsaLia {
         languageForm.OfflinePreview = true;
         // The language list is the dialog's own: Italiano first, English second.
         ((ComboBox)typeof(SettingsDialog).GetField("language", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog)).SelectedIndex = 0;
-        bool accepted = dialog.TryAccept(false);
+        bool languageAccepted = dialog.TryAccept(false);
         languageForm.ApplySettings(dialog);
-        Assert(accepted && languageForm.Prefs.Language == "it" && languageForm.Current == null && languageForm.TransportChoice.ToolTipText.StartsWith("Clic sinistro"), "SETUP: lingua scelta applicata subito alla finestra", r);
+        Assert(languageAccepted && languageForm.Prefs.Language == "it" && languageForm.Current == null && languageForm.TransportChoice.ToolTipText.StartsWith("Clic sinistro"), "SETUP: lingua scelta applicata subito alla finestra", r);
       }
       startupServer.Stop();
       using(MainForm noAutoconnect = new MainForm(autoRoot, false)) {
