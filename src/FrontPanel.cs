@@ -250,7 +250,7 @@ readonly Stopwatch animationClock = new Stopwatch();
   }
   Invalidate();
  }
- static void Fill(Graphics g,Color c,float x,float y,float w,float h){using(SolidBrush b=new SolidBrush(c))g.FillRectangle(b,x,y,w,h);}
+ internal static void Fill(Graphics g,Color c,float x,float y,float w,float h){using(SolidBrush b=new SolidBrush(c))g.FillRectangle(b,x,y,w,h);}
  static void Txt(Graphics g,string t,float x,float y,float size,Color c,bool bold)
  {
   using(Font f=new Font("Arial",size,bold?FontStyle.Bold:FontStyle.Regular,GraphicsUnit.Pixel))
@@ -267,7 +267,7 @@ readonly Stopwatch animationClock = new Stopwatch();
  /// Formats with invariant culture so the decimal point is always a dot; NaN or infinity is shown
  /// as "0".
  /// </summary>
- static string N(double v,int d){return !double.IsNaN(v)&&!double.IsInfinity(v)?v.ToString("F"+d,CultureInfo.InvariantCulture):"0";}
+ internal static string N(double v,int d){return !double.IsNaN(v)&&!double.IsInfinity(v)?v.ToString("F"+d,CultureInfo.InvariantCulture):"0";}
  static void Box(Graphics g,float x,float y,float w,float h)
  { RectangleF r=new RectangleF(x,y,w,h); BluePanel(g,r); using(Pen p=new Pen(Color.FromArgb(75,165,207),2))g.DrawRectangle(p,x,y,w,h); }
  static void Number(Graphics g,string text,RectangleF bounds,Color color,float maxHeight=0)
@@ -534,16 +534,19 @@ readonly Stopwatch animationClock = new Stopwatch();
   }
   else { Digital(g); }
   using(Pen p=new Pen(Color.LightCyan,2)) if(analog) { g.DrawLine(p,16,418,666,418); g.DrawLine(p,674,418,784,418); } else g.DrawLine(p,16,405,560,405);
-  // Without fresh data an overlay shows DISCONNECTED if no reading has ever arrived, otherwise
-  // READINGS NOT CURRENT.
-  if(!fresh)
-  { string text=reading==null?(owner.Prefs.Language=="en"?"DISCONNECTED":"DISCONNESSO"):(owner.Prefs.Language=="en"?"READINGS NOT CURRENT":"DATI NON AGGIORNATI");
+  if(!fresh) Overlay(g,reading==null,owner.Prefs.Language=="en");
+ }
+ /// <summary>
+ /// Without fresh data an overlay shows DISCONNECTED if no reading has ever arrived, otherwise
+ /// READINGS NOT CURRENT; the bar view draws the same one.
+ /// </summary>
+ internal static void Overlay(Graphics g,bool never,bool english)
+  { string text=never?(english?"DISCONNECTED":"DISCONNESSO"):(english?"READINGS NOT CURRENT":"DATI NON AGGIORNATI");
     using(Font f=new Font("Arial",22,FontStyle.Bold,GraphicsUnit.Pixel))
     using(SolidBrush b=new SolidBrush(Color.White)) using(StringFormat sf=new StringFormat(StringFormat.GenericTypographic))
     { SizeF size=g.MeasureString(text,f,1000,sf); RectangleF r=new RectangleF(400-(size.Width+32)/2,240-(size.Height+20)/2,size.Width+32,size.Height+20);
       Fill(g,Color.FromArgb(235,8,18,35),r.X,r.Y,r.Width,r.Height); sf.Alignment=StringAlignment.Center;sf.LineAlignment=StringAlignment.Center;
       g.DrawString(text,f,b,r,sf); } }
- }
  protected override void Dispose(bool disposing)
  { if(disposing){ animation.Dispose(); tips.Dispose(); } base.Dispose(disposing); }
 }}
