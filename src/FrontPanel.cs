@@ -240,7 +240,7 @@ readonly Stopwatch animationClock = new Stopwatch();
    if(b.Text=="HOLD") b.LedColor=Color.Red;
    if(b.Text=="MODE") b.Lit=valid;
    if(b.Text=="SMETER") b.Lit=analog ? owner.Display.Secondary!=0 : owner.Display.BarMode!=0;
-   if(b.Text=="VISTA") b.Lit=true;
+   if((string)b.Tag=="VISTA") b.Lit=true;
    if((string)b.Tag=="TOP") b.Lit=owner.TopMost;
    // Hardware buttons light only with valid data: CH1/2 when a channel is reported, SWITCH when
    // either switch, read from Values[7] and [8], is not in position 0.
