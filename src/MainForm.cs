@@ -16,6 +16,7 @@ public sealed class MainForm : Form {
     Font chromeFont, chromeMenuFont, chromeStatusFont; float chromeScale;
     internal bool MeasurementsHeld { get { return Display.Hold && heldReading != null; } }
     int authorShortcutStep; DateTime authorShortcutUntil;
+    string saveError;
     public MainForm(string folder, bool connectOnOpen = true) {
         root = folder; config = System.IO.Path.Combine(root, "config", "impostazioni.xml"); Prefs = Preferences.Load(config);
         var initialLanguage = System.IO.Path.Combine(root, "config", "initial_language.txt");
@@ -138,8 +139,8 @@ public sealed class MainForm : Form {
         }
     }
     public void Save() {
-        try { Prefs.Save(config); }
-        catch (Exception ex) { status.Text = (Prefs.Language=="en"?"Settings could not be saved: ":"Impostazioni non salvate: ") + "0x" + ex.HResult.ToString("X8"); }
+        try { Prefs.Save(config); saveError = null; }
+        catch (Exception ex) { status.Text = saveError = (Prefs.Language=="en"?"Settings could not be saved: ":"Impostazioni non salvate: ") + "0x" + ex.HResult.ToString("X8"); }
     }
     /// <summary>
     /// A LAN connection without a host opens the settings instead; otherwise the previous link is
@@ -181,6 +182,8 @@ public sealed class MainForm : Form {
         if(link==null) status.Text = (Prefs.Language=="en"?"DISCONNECTED | ":"DISCONNESSO | ") + (Prefs.LastUsb?"USB "+Prefs.UsbPort:"LAN "+Prefs.LanHost+":"+Prefs.LanPort) + (Prefs.Language=="en"?" | SETUP to choose a connection | F1 help":" | SETUP per scegliere il collegamento | F1 guida");
         else if(fresh) status.Text=link.Name + (Prefs.Language=="en"?" | CONNECTED | CH":" | CONNESSO | CH")+latest.Channel;
         else status.Text=link.Name + " | " + (!link.Opened ? link.GetStatus(Prefs.Language) : latest==null ? (Prefs.Language=="en"?"Port open, no valid readings: check REMOTE USB/LAN on the wattmeter":"Porta aperta, nessun dato valido: verificare REMOTE USB/LAN sul wattmetro") : (Prefs.Language=="en"?"Readings are stale: check the connection":"Dati scaduti: verificare il collegamento"));
+        // A failed save stays in front of the status line until a later save succeeds.
+        if (saveError != null) status.Text = saveError + " | " + status.Text;
     }
     /// <summary>
     /// Width cycles through the three preset sizes: below 850 becomes 1000, 850 to 1099 becomes
