@@ -108,7 +108,7 @@ public sealed class Link : IDisposable {
 	private System.IO.Ports.SerialPort serial; private System.Net.Sockets.TcpClient tcp;
 	public volatile string Status = "Apertura..."; public volatile Reading Latest; public volatile bool Opened;
 	public long Bytes, Frames, Rejected; public readonly string Name;
-	public System.Threading.Tasks.Task Work; private Action<DateTime,string> ey;
+	public System.Threading.Tasks.Task Work; private Action<DateTime,string> rawReceived;
 	public Link( string name ) { Name = name; }
 	public string GetStatus( string language ) {
 		string raw = Status;
@@ -128,8 +128,8 @@ public sealed class Link : IDisposable {
 	/// Lock-free add and remove: retried until the delegate swap succeeds, so concurrent
 	/// subscribers are not lost.
 	/// </summary>
-	public event Action<DateTime,string> RawReceived { add { Action<DateTime,string> o=ey,a; do{o=ey;a=(Action<DateTime,string>)Delegate.Combine(o,value);}while(System.Threading.Interlocked.CompareExchange(ref ey,a,o)!=o); }
-		remove { Action<DateTime,string> o=ey,a; do{o=ey;a=(Action<DateTime,string>)Delegate.Remove(o,value);}while(System.Threading.Interlocked.CompareExchange(ref ey,a,o)!=o); } }
+	public event Action<DateTime,string> RawReceived { add { Action<DateTime,string> o=rawReceived,a; do{o=rawReceived;a=(Action<DateTime,string>)Delegate.Combine(o,value);}while(System.Threading.Interlocked.CompareExchange(ref rawReceived,a,o)!=o); }
+		remove { Action<DateTime,string> o=rawReceived,a; do{o=rawReceived;a=(Action<DateTime,string>)Delegate.Remove(o,value);}while(System.Threading.Interlocked.CompareExchange(ref rawReceived,a,o)!=o); } }
 	public string Raw { get { lock(gate) return raw.ToString(); } }
 	private void Receive( string text ) {
 		if( text.Length == 0 ) return;
@@ -141,7 +141,7 @@ public sealed class Link : IDisposable {
 		// dropped.
 		lock( gate ) { raw.Append( text ); if( raw.Length > 12000 ) raw.Remove( 0, raw.Length - 12000 ); }
 		// Subscriber exceptions are swallowed so a faulty handler cannot end the receive loop.
-		var o = ey; if( o != null ) { try { o( DateTime.UtcNow, text ); } catch {} }
+		var o = rawReceived; if( o != null ) { try { o( DateTime.UtcNow, text ); } catch {} }
 	}
 	public void StartUsb( string port ) { Work = System.Threading.Tasks.Task.Run( async () => {
 		// Port creation runs under the gate so Dispose cannot close handles while the port is
