@@ -301,8 +301,7 @@ readonly Stopwatch animationClock = new Stopwatch();
   using(SolidBrush white=new SolidBrush(Color.White))
   using(SolidBrush blue=new SolidBrush(Color.LightCyan))
   {
-   SizeF brandSize=g.MeasureString("Lorrilia",brand,1000,StringFormat.GenericTypographic);
-   float brandWidth=brandSize.Width; float siteWidth=g.MeasureString("lorrilia.com",small,1000,StringFormat.GenericTypographic).Width;
+   float brandWidth=g.MeasureString("Lorrilia",brand,1000,StringFormat.GenericTypographic).Width; float siteWidth=g.MeasureString("lorrilia.com",small,1000,StringFormat.GenericTypographic).Width;
    g.DrawString("Lorrilia",brand,white,639,12,StringFormat.GenericTypographic);
    float stripesWidth=36,gap=6,siteMaximum=brandWidth-stripesWidth-gap;
    GraphicsState scale=g.Save();
@@ -382,9 +381,9 @@ readonly Stopwatch animationClock = new Stopwatch();
   {
    // Marks are spread over SWR 1 to 4 along SwrBarWidth; e.g. 2.5 sits at half the width. The 4
    // mark lands at the far end.
-   float x=(float)(((double)mark-1)/3*SwrBarWidth);
+   float x=(float)((mark-1)/3*SwrBarWidth);
    Fill(g,Color.White,x,270,1,6);
-   string text=((double)mark).ToString("F1",CultureInfo.InvariantCulture);
+   string text=mark.ToString("F1",CultureInfo.InvariantCulture);
    if(mark==1) Txt(g,text,0,278,10,Color.Gainsboro,false); else Centered(g,text,new RectangleF(x-13,277,26,15),10,Color.Gainsboro);
   }
   Txt(g,(owner.Prefs.Language=="en"?"SCALE ":"SCALA ")+scale+" W",18,119,10,Color.LightCyan,true);
@@ -513,7 +512,7 @@ readonly Stopwatch animationClock = new Stopwatch();
    using(Pen glow=new Pen(Color.FromArgb(65,255,93,0),7)){glow.StartCap=LineCap.Round;glow.EndCap=LineCap.Round;g.DrawLine(glow,c,tip);}
    using(Pen red=new Pen(Color.OrangeRed,3)){red.StartCap=LineCap.Round;red.EndCap=LineCap.Round;g.DrawLine(red,c,tip);}
    using(Pen yellow=new Pen(Color.Gold,1))g.DrawLine(yellow,c,tip);
-   using(SolidBrush writer=new SolidBrush(Color.Orange))g.FillEllipse(writer,c.X-5,c.Y-5,10,10);
+   using(SolidBrush hub=new SolidBrush(Color.Orange))g.FillEllipse(hub,c.X-5,c.Y-5,10,10);
    using(Pen halo=new Pen(Color.Gold,1))g.DrawEllipse(halo,c.X-5,c.Y-5,10,10);
   }
   Txt(g,power?(owner.Prefs.ManualScale==0?"AUTO  ":(owner.Prefs.Language=="en"?"MANUAL  ":"MANUALE  "))+fs+" W":"SWR 1 - 5",r.X+10,r.Bottom-19,10,Color.LightCyan,true);
