@@ -237,13 +237,12 @@ namespace ZalsaLia {
       var arcRect = new System.Drawing.RectangleF(18, 142, 369, 262);
       bool normalized = true, downward = true;
       foreach(double position in new double[] { 0, .13, .16, .34, .5, .52, .66, .84, 1 }) {
-        double pos = position;
-        System.Drawing.PointF center = AnalogScale.ArcPoint(arcRect, pos, 0), outer = AnalogScale.TickEnd(arcRect, pos, 0, 10), lower = AnalogScale.TickEnd(arcRect, pos, 23, -10), axis = AnalogScale.ArcPoint(arcRect, pos, 23);
+        System.Drawing.PointF center = AnalogScale.ArcPoint(arcRect, position, 0), outer = AnalogScale.TickEnd(arcRect, position, 0, 10), lower = AnalogScale.TickEnd(arcRect, position, 23, -10), axis = AnalogScale.ArcPoint(arcRect, position, 23);
         // This is the slope term of the arc at the given position. It is used to check that each
         // tick is normal to the curve: the dot product of the tick direction with the tangent must
         // be zero.
-        double hypotenuse = -(arcRect.Height * .64) * (1 - 2 * pos) / (arcRect.Width - 36f);
-        normalized &= Math.Abs(outer.X - center.X + (outer.Y - center.Y) * hypotenuse) < .0001;
+        double slope = -(arcRect.Height * .64) * (1 - 2 * position) / (arcRect.Width - 36f);
+        normalized &= Math.Abs(outer.X - center.X + (outer.Y - center.Y) * slope) < .0001;
         downward &= lower.Y > axis.Y;
       }
       Assert(normalized, "Tacche principali e minori perpendicolari alla curva in ogni posizione", r);
@@ -1113,8 +1112,7 @@ namespace ZalsaLia {
         // A system error code in the status is rewrapped in the chosen language.
         Assert(localizedStatus.GetStatus("en") == "USB connection failed: 0x80004005" && localizedStatus.GetStatus("it") == "Connessione USB non riuscita: 0x80004005", "Errore USB localizzato senza testo di sistema misto", r);
       }
-      string dialogRoot = autoRoot;
-      using(InfoDialog content = new InfoDialog(dialogRoot, InfoData)) {
+      using(InfoDialog content = new InfoDialog(autoRoot, InfoData)) {
         content.Show(); Application.DoEvents();
         Assert(!content.diagnosticMode.Checked && !content.saveButton.Enabled, "INFO: diagnostica disabilitata per impostazione iniziale", r);
         content.diagnosticMode.Checked = true;
@@ -1343,7 +1341,7 @@ namespace ZalsaLia {
               scaleValues[3] = scale * .3;
               scaleValues[11] = scale * .25;
               form.Preview(new Reading(scaleValues));
-              System.Windows.Forms.Application.DoEvents();
+              Application.DoEvents();
               form.Render(System.IO.Path.Combine(root, "verifiche", "v133_scala_" + scale + ".png"));
             }
             // Verifica esplicita dei labels diversi in modalità compatta.
@@ -1357,7 +1355,7 @@ namespace ZalsaLia {
             form.Display.Peak = 100;
             form.Render(System.IO.Path.Combine(root, "verifiche", "v133_digitale_compatto.png"));
             form.ClientSize = new System.Drawing.Size(1400, 932);
-            System.Windows.Forms.Application.DoEvents();
+            Application.DoEvents();
             form.Render(System.IO.Path.Combine(root, "verifiche", "v133_digitale.png"));
             // The preview Link is disposed and cleared before returning so the form's own disposal
             // does not see a dangling connection.
@@ -1385,15 +1383,15 @@ namespace ZalsaLia {
           if(args.Length > 0 && args[0] == "--render-final") {
             form.OfflinePreview = true; form.Show();
             form.SetScale(100);
-            Reading qfront = new Reading(new double[] { 10, 70, 1.3, 65, 0,0,0,110,111,0,1,55 });
+            Reading finalSample = new Reading(new double[] { 10, 70, 1.3, 65, 0,0,0,110,111,0,1,55 });
             foreach(int width in new[] { 1400, 850 }) {
               form.ClientSize = new System.Drawing.Size(width, (int)(width * 0.6) + 92);
               form.SetView(1, false);
-              form.Preview(qfront);
+              form.Preview(finalSample);
               form.Render(System.IO.Path.Combine(root, "verifiche", "v117_digitale_" + width + ".png"));
             }
             form.ClientSize = new System.Drawing.Size(1400, 932);
-            form.Display.StartHold(qfront, true, DateTime.UtcNow);
+            form.Display.StartHold(finalSample, true, DateTime.UtcNow);
             form.Preview(new Reading(new double[] { 10, 20, 1.2, 20, 0,0,0,110,111,0,1,18 }));
             form.Render(System.IO.Path.Combine(root, "verifiche", "v117_hold_permanente.png"));
             form.Display.ReleaseHold();
@@ -1430,8 +1428,8 @@ namespace ZalsaLia {
             // Matrice visuale MainForm: vista, pulsante ON/OFF e stato grafico.
             form.OfflinePreview = true; form.Show();
             form.SetScale(25);
-            FrameParser qStates = new FrameParser();
-            qStates.Feed(Fixture.Replace("B 0.00V", "B 11.76V").Replace("C 1.00V", "C 1.20V").Replace("N 0.00V", "N 11.10V"));
+            FrameParser statesParser = new FrameParser();
+            statesParser.Feed(Fixture.Replace("B 0.00V", "B 11.76V").Replace("C 1.00V", "C 1.20V").Replace("N 0.00V", "N 11.10V"));
             foreach(int view in new[] { 1, 2 }) {
               form.SetView(view, false);
               for(int state = 0; state < 3; state++) {
@@ -1439,9 +1437,9 @@ namespace ZalsaLia {
                 if(state > 0) {
                   // State 1 is a temporary hold and state 2 a latched hold (second argument true).
                   // State 0 has no hold, because ReleaseHold runs first on every pass.
-                  form.Display.StartHold(qStates.Latest, state == 2, DateTime.UtcNow);
+                  form.Display.StartHold(statesParser.Latest, state == 2, DateTime.UtcNow);
                 }
-                form.Preview(qStates.Latest);
+                form.Preview(statesParser.Latest);
                 FrontPanel panel = view == 1 ? form.Digital : form.Analog;
                 foreach(Control c in panel.Controls)
                   if(c is FrontButton && (string)c.Tag == "OFF")
@@ -1453,8 +1451,7 @@ namespace ZalsaLia {
           }
           if(args.Length > 0 && args[0] == "--render-settings") {
             // Render fisso del pannello centrale senza aprire seriale né socket.
-            Preferences sampleSettings = form.Prefs;
-            using(SettingsDialog screen = new SettingsDialog(sampleSettings, new[] { "COM16", "COM7" }, null)) {
+            using(SettingsDialog screen = new SettingsDialog(form.Prefs, new[] { "COM16", "COM7" }, null)) {
               screen.Show(); Application.DoEvents();
               screen.Render(System.IO.Path.Combine(root, "verifiche", "v113_configurazione.png"));
               screen.ClientSize = new System.Drawing.Size(800, 560); Application.DoEvents();
