@@ -85,9 +85,8 @@ namespace ZalsaLia {
                 Padding = new Padding(9) };
             Button close = new Button { Text = language == "en" ? "Close" : "Chiudi", DialogResult = System.Windows.Forms.DialogResult.Cancel, AutoSize = true, Margin = new Padding(3, 2, 3, 8) };
             buttons.Controls.Add(close);
-            // The name is copied inside the loop so each handler captures its own file name.
-            foreach (string filename in new[] { "CHANGELOG.txt", "README.txt" }) {
-                string name = filename; Button b = new Button { Text = Path.GetFileNameWithoutExtension(name), AutoSize = true, Margin = new Padding(3, 2, 3, 8) };
+            foreach (string name in new[] { "CHANGELOG.txt", "README.txt" }) {
+                Button b = new Button { Text = Path.GetFileNameWithoutExtension(name), AutoSize = true, Margin = new Padding(3, 2, 3, 8) };
                 b.Click += (_, __) => OpenDocument(name, language); buttons.Controls.Add(b);
             }
             Controls.Add(buttons); CancelButton = close;

@@ -26,7 +26,7 @@ public sealed class SwitchDialog : Form {
             int j = i;
             // Button i shows position i % 4 + 1; missing or short labels fall back to a generic
             // caption.
-            choices[i] = new SwitchChoice(i % 4 + 1, labels != null && labels.Length > i ? labels[i] : (english ? "POS " : "POS ") + (i % 4 + 1));
+            choices[i] = new SwitchChoice(i % 4 + 1, labels != null && labels.Length > i ? labels[i] : "POS " + (i % 4 + 1));
             choices[i].AccessibleName = (english ? "Position " : "Posizione ") + (i % 4 + 1) + " " + choices[i].Caption;
             choices[i].Click += delegate { Request(j); };
             Controls.Add(choices[i]);
