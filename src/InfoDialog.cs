@@ -134,22 +134,22 @@ namespace ZalsaLia
             measures = Page(tabs, en ? "Status and readings" : "Stato e misure", false);
             notes = Page(tabs, en ? "Features and limits" : "Funzioni e limiti", false);
             raw = Page(tabs, en ? "Received packets" : "Pacchetti ricevuti", true);
-            bool layoutDebugVisible = false;
-            TabPage neutralDebug = new TabPage(en ? "Diagnostic tests" : "Test diagnostici")
+            bool diagnosticPageVisible = false;
+            TabPage diagnosticPage = new TabPage(en ? "Diagnostic tests" : "Test diagnostici")
             {
                 BackColor = Color.FromArgb(17, 31, 47),
                 Padding = new Padding(10),
             };
             // The diagnostic tab is added only when this flag is set. It is constant false, so the
             // page is built and then disposed further down.
-            if (layoutDebugVisible)
-                tabs.TabPages.Add(neutralDebug);
+            if (diagnosticPageVisible)
+                tabs.TabPages.Add(diagnosticPage);
             TabControl debugTabs = new TabControl()
             {
                 Dock = DockStyle.Fill,
                 Font = F(15, true),
             };
-            neutralDebug.Controls.Add(debugTabs);
+            diagnosticPage.Controls.Add(debugTabs);
             TabPage txTimePage = new TabPage("TX TIME")
             {
                 BackColor = Color.FromArgb(17, 31, 47),
@@ -209,8 +209,8 @@ namespace ZalsaLia
             };
             txBody.Controls.Add(startCapture, 0, 1);
             startCapture.Click += delegate { ToggleTimedCapture(); };
-            if (!layoutDebugVisible)
-                neutralDebug.Dispose();
+            if (!diagnosticPageVisible)
+                diagnosticPage.Dispose();
 
             openFolder = new Button()
             {
