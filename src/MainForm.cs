@@ -22,7 +22,7 @@ public sealed class MainForm : Form {
         var initialLanguage = System.IO.Path.Combine(root, "config", "initial_language.txt");
         // A one-time language file from setup selects English only for exactly "en", otherwise
         // Italian; it is deleted after saving so it applies only on the first start.
-        if (File.Exists(initialLanguage)) { Prefs.Language = File.ReadAllText(initialLanguage).Trim()=="en" ? "en" : "it"; Prefs.View=1; Prefs.Save(config); File.Delete(initialLanguage); }
+        if (File.Exists(initialLanguage)) { Prefs.Language = File.ReadAllText(initialLanguage).Trim()=="en" ? "en" : "it"; Prefs.View=(int)MeterView.Digital; Prefs.Save(config); File.Delete(initialLanguage); }
         // The bar view is never restored at start; it can only be reached through Ctrl+Z during a
         // session.
         if (Prefs.View == (int)MeterView.Bar) Prefs.View = (int)MeterView.Digital;

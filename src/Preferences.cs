@@ -17,7 +17,7 @@ public class Preferences {
 				// consumers expect exactly eight.
 				if ( p.Labels == null || p.Labels.Length != 8 ) p.Labels = new Preferences().Labels;
 				if ( !PowerScale.Allowed( p.ManualScale ) ) p.ManualScale = 0;
-				p.View = Math.Max( 0, Math.Min( 2, p.View ) );
+				p.View = Math.Max( 0, Math.Min( (int)MeterView.Analog, p.View ) );
 				p.Theme = Math.Max( 0, Math.Min( 10, p.Theme ) );
 				p.Width = Math.Max( 729, Math.Min( 1400, p.Width ) );
 				if ( p.LanPort < 1 || p.LanPort > 65535 ) p.LanPort = 7120;
@@ -30,7 +30,7 @@ public class Preferences {
 	}
 	public string UsbPort = "COM16", LanHost = "", Language = "it";
 	public bool LastUsb = true;
-	public int LanPort = 7120, Width = 900, View = 1;
+	public int LanPort = 7120, Width = 900, View = (int)MeterView.Digital;
 	public string[] Labels = { "A1", "A2", "A3", "A4", "B1", "B2", "B3", "B4" };
 	public void Save( string path ) {
 		Directory.CreateDirectory( Path.GetDirectoryName( path ) );
