@@ -268,6 +268,12 @@ readonly Stopwatch animationClock = new Stopwatch();
  /// as "0".
  /// </summary>
  internal static string N(double v,int d){return !double.IsNaN(v)&&!double.IsInfinity(v)?v.ToString("F"+d,CultureInfo.InvariantCulture):"0";}
+ /// <summary>
+ /// The yellow readout's text. With no value each mode shows its own idle text: "1.00" for mode 0,
+ /// "0.0" for mode 1, "0.00" otherwise; the bar view shows the same.
+ /// </summary>
+ internal static string SecondaryText(DisplayState display,double value)
+ { return double.IsNaN(value)?(display.Secondary==1?"0.0":(display.Secondary==0?"1.00":"0.00")):N(value,display.Secondary==1?1:2); }
  static void Box(Graphics g,float x,float y,float w,float h)
  { RectangleF r=new RectangleF(x,y,w,h); BluePanel(g,r); using(Pen p=new Pen(Color.FromArgb(75,165,207),2))g.DrawRectangle(p,x,y,w,h); }
  static void Number(Graphics g,string text,RectangleF bounds,Color color,float maxHeight=0)
@@ -292,10 +298,7 @@ readonly Stopwatch animationClock = new Stopwatch();
     secondaryLabelLeft=InstrumentDigits.OneTopBarCenter(secondary,45)-g.MeasureString("SW",labelFont,1000,StringFormat.GenericTypographic).Width;
   Txt(g,secondaryTitle,secondaryLabelLeft,14,19,Color.Yellow,true);
   double secondaryValue=fresh?owner.Display.SecondaryValue(reading):double.NaN;
-  // With no value each mode shows its own idle text: "1.00" for mode 0, "0.0" for mode 1, "0.00"
-  // otherwise.
-  Number(g,double.IsNaN(secondaryValue)?(owner.Display.Secondary==1?"0.0":(owner.Display.Secondary==0?"1.00":"0.00")):
-   N(secondaryValue,owner.Display.Secondary==1?1:2),secondary,Color.Yellow);
+  Number(g,SecondaryText(owner.Display,secondaryValue),secondary,Color.Yellow);
   using(Font brand=new Font("Arial",30,FontStyle.Regular,GraphicsUnit.Pixel))
   using(Font small=new Font("Arial",11,FontStyle.Regular,GraphicsUnit.Pixel))
   using(SolidBrush white=new SolidBrush(Color.White))
