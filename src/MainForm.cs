@@ -328,8 +328,7 @@ public sealed class MainForm : Form {
         // takes effect immediately, or 0 when no reading exists.
         Display.Scale.Update(Current == null || Current.Latest == null ? 0.0 : Math.Max(Display.BarPower(Current.Latest), Display.BarValue(Current.Latest)), value, DateTime.UtcNow);
         scaleChoice.Text = value == 0 ? "AUTO" : value + " W";
-        if (!OfflinePreview) Save();
-        if (OfflinePreview) Preview(previewSample); else RefreshViews(Current == null ? null : Current.Latest, Current != null && Current.Opened && Current.Latest != null && (DateTime.UtcNow - Current.Latest.Received).TotalSeconds < 3);
+        if (OfflinePreview) Preview(previewSample); else { Save(); RefreshViews(Current == null ? null : Current.Latest, Current != null && Current.Opened && Current.Latest != null && (DateTime.UtcNow - Current.Latest.Received).TotalSeconds < 3); }
     }
     public void SetAverage(bool value) { Display.Average = value; RefreshCommand(); }
     public void HandleHold(MouseButtons button,int clicks) {
