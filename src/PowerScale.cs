@@ -60,13 +60,12 @@ public static class AnalogScale {
 	/// The arc is a parabola across the gauge, 18 px in from each side; offsets run along its
 	/// normal, positive downwards into the dial.
 	/// </summary>
-	static PointF Along( RectangleF r, double pos, double offset ) {
+	public static PointF ArcPoint( RectangleF r, double pos, double offset ) {
 		double x = r.X + 18 + pos * ( r.Width - 36 ), y = r.Y + .40 * r.Height - .64 * r.Height * pos * ( 1 - pos );
 		double slope = -( .64 * r.Height ) * ( 1 - 2 * pos ) / ( r.Width - 36 ), length = Math.Sqrt( 1 + slope * slope );
 		return new PointF( (float) ( x + offset * -slope / length ), (float) ( y + offset / length ) );
 	}
-	public static PointF ArcPoint( RectangleF r, double pos, double offset ) { return Along( r, pos, offset ); }
-	public static PointF TickEnd( RectangleF r, double pos, double offset, double length ) { return Along( r, pos, offset - length ); }
+	public static PointF TickEnd( RectangleF r, double pos, double offset, double length ) { return ArcPoint( r, pos, offset - length ); }
 }
 
 /// <summary>
