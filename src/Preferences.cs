@@ -24,10 +24,14 @@ public class Preferences {
 				if ( p.Language != "en" ) p.Language = "it";
 				// Accepts only COMn names with no leading zero, e.g. "com3"; anything else,
 				// including null, reverts to COM16.
-				if ( !Regex.IsMatch( p.UsbPort ?? "", "^COM[1-9][0-9]*$", RegexOptions.IgnoreCase ) ) p.UsbPort = "COM16";
+				if ( !ValidPort( p.UsbPort ?? "" ) ) p.UsbPort = "COM16";
 				return p; }
 		} catch { return new Preferences(); }
 	}
+	/// <summary>
+	/// A COMn name with no leading zero, in any case; SETUP accepts the same.
+	/// </summary>
+	public static bool ValidPort( string port ) { return Regex.IsMatch( port, "^COM[1-9][0-9]*$", RegexOptions.IgnoreCase ); }
 	public string UsbPort = "COM16", LanHost = "", Language = "it";
 	public bool LastUsb = true;
 	public int LanPort = 7120, Width = 900, View = (int)MeterView.Digital;

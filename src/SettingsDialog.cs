@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace ZalsaLia {
@@ -16,7 +15,7 @@ public sealed class SettingsDialog : Form {
     /// With LAN chosen an empty or invalid COM field keeps the saved port, so saving a LAN setup
     /// never loses it.
     /// </summary>
-    public string SelectedPort { get { string p = Ports.Text.Trim().ToUpperInvariant(); return !SelectedUsb && !ValidPort(p) ? previousPort : p; } }
+    public string SelectedPort { get { string p = Ports.Text.Trim().ToUpperInvariant(); return !SelectedUsb && !Preferences.ValidPort(p) ? previousPort : p; } }
     public string SelectedHost { get { return Host.Text.Trim(); } }
     public int SelectedTcpPort { get { return (int)TcpPort.Value; } }
     public string SelectedLanguage { get { return language.SelectedIndex == 1 ? "en" : "it"; } }
@@ -72,14 +71,13 @@ public sealed class SettingsDialog : Form {
         buttons.Controls.Add(save); buttons.Controls.Add(connect); buttons.Controls.Add(cancel);
         root.Controls.Add(buttons, 0, 6); Controls.Add(root);
     }
-    static bool ValidPort(string port) { return Regex.IsMatch(port, "^COM[1-9][0-9]*$", RegexOptions.IgnoreCase); }
     /// <summary>
     /// Checks the fields without touching the preferences; a failure is shown in the error line.
     /// The host must be a bare name or IPv4 address: "http://", ":port" or a path are refused.
     /// </summary>
     public bool TryAccept(bool connect) {
         string host = SelectedHost; UriHostNameType kind = host.Length == 0 ? UriHostNameType.Unknown : Uri.CheckHostName(host);
-        string message = SelectedUsb && !ValidPort(SelectedPort)
+        string message = SelectedUsb && !Preferences.ValidPort(SelectedPort)
                 ? (english ? "Enter a valid COM port, e.g. COM16." : "Inserisci una porta COM valida, es. COM16.")
             : host.Length > 0 && kind != UriHostNameType.Dns && kind != UriHostNameType.IPv4
                 ? (english ? "Host: enter only a name or IPv4 address, without http:// or :port." : "Host: inserisci solo un nome o un indirizzo IPv4, senza http:// o :porta.")
